@@ -125,6 +125,8 @@ internal sealed class ConfigurationForm : Form {
         };
         showPassword.CheckedChanged += (s, e) => passwordBox.UseSystemPasswordChar = !showPassword.Checked;
         card.Controls.Add(showPassword);
+        // A control added later sits behind the earlier ones, and this box lies over the password field.
+        showPassword.BringToFront();
 
         Panel safe = new Panel { Location = new Point(28, 393), Size = new Size(360, 58), BackColor = Color.FromArgb(242, 247, 244) };
         safe.Controls.Add(LabelAt("✓", 13, 14, 24, 24, 13, FontStyle.Bold, green));

@@ -89,7 +89,7 @@ public sealed class LicensingClient : IDisposable
     {
         var installationId = _store.ReadInstallationId();
         // Without a stored installation ID there is nothing to look up, so no denial is reported.
-        return installationId is null or Guid.Empty
+        return installationId is null || installationId == Guid.Empty
             ? AuthoritativeDenialStatus.None
             : _authoritativeDenialLatch.Read(installationId.Value);
     }
@@ -198,7 +198,7 @@ public sealed class LicensingClient : IDisposable
         }
 
         var installationId = _store.ReadInstallationId();
-        if (installationId is null or Guid.Empty)
+        if (installationId is null || installationId == Guid.Empty)
             return Failure(LicenseState.NeedsActivation, "installation_id_missing", "local");
 
         var denial = _authoritativeDenialLatch.Read(installationId.Value);
@@ -258,7 +258,7 @@ public sealed class LicensingClient : IDisposable
 
             var identity = _store.EnsureIdentity();
             var installationId = _store.ReadInstallationId();
-            if (installationId is null or Guid.Empty)
+            if (installationId is null || installationId == Guid.Empty)
                 return Failure(LicenseState.NeedsActivation, "installation_id_missing", "server");
 
             var existingDenial = _authoritativeDenialLatch.Read(installationId.Value);
@@ -307,7 +307,7 @@ public sealed class LicensingClient : IDisposable
 
     public void ResetLocalLicense(bool createNewDeviceIdentity = false)
     {
-        _store.ResetInstallation(preserveDeviceIdentity: !createNewDeviceIdentity);
+        _store.ResetInstallation(preserveCryptographicIdentity: !createNewDeviceIdentity);
     }
 
     private async Task<LicenseValidationResult> RefreshInternalAsync(Guid installationId, DeviceIdentity identity, CancellationToken cancellationToken)

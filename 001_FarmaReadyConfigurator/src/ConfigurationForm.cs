@@ -230,6 +230,8 @@ internal sealed class ConfigurationForm : Form {
         configured = false;
         configuredBadge.Visible = false;
         openButton.Visible = false;
+        statusLabel.Text = "Solo tendrás que realizar este paso una vez.";
+        statusLabel.ForeColor = muted;
         saveButton.Text = "Conectar con " + (bitfarma ? "BitFarma" : "Farmatic");
 
         if (!File.Exists(configPath)) return;
@@ -411,12 +413,13 @@ internal sealed class ConfigurationForm : Form {
     }
 
     /// <summary>
-    /// The innermost exception is used. Any SqlException becomes one generic hint, and other
-    /// messages, such as the schema errors above, are shown as they are.
+    /// The innermost exception is used, unless a SqlException is met on the way. Any SqlException
+    /// becomes one generic hint, and other messages, such as the schema errors above, are shown as
+    /// they are.
     /// </summary>
     private static string FriendlyError(Exception error) {
         Exception root = error;
-        while (root.InnerException != null) root = root.InnerException;
+        while (root.InnerException != null && !(root is System.Data.SqlClient.SqlException)) root = root.InnerException;
         if (root is System.Data.SqlClient.SqlException) return "No se pudo conectar. Comprueba la contraseña, el servidor y que SQL Server esté iniciado.";
         return root.Message;
     }

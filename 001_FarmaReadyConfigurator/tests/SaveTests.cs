@@ -35,9 +35,11 @@ public class SaveTests : IClassFixture<StandInFixture>, IDisposable {
         Assert.Equal(expected, Save(false, server, "Farmatic", password));
     }
 
+    // The browser knows no instance NOPE, so there the SqlException wraps a SocketException.
     [Fact]
-    public void AWrongPasswordGivesTheConnectionHint() {
+    public void AWrongPasswordOrAnUnknownInstanceGivesTheConnectionHint() {
         Assert.Equal(ConnectionHint, Save(false, "localhost," + standIn.Server.Port, "Farmatic", "wrong"));
+        Assert.Equal(ConnectionHint, Save(false, "localhost\\NOPE", "Farmatic", "wrong"));
     }
 
     [Fact]

@@ -173,7 +173,7 @@ public sealed class LicensingClient : IDisposable
             AppendMessage($"ACTIVATION TIMEOUT:{Environment.NewLine}{ex}");
             return Failure(LicenseState.ServerUnavailable, "server_timeout", "activation", ex.Message);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             AppendMessage($"ACTIVATION EXCEPTION:{Environment.NewLine}{ex}");
             return Failure(LicenseState.Error, "activation_error", "activation", ex.Message);
@@ -271,7 +271,7 @@ public sealed class LicensingClient : IDisposable
                 ? DeniedByAuthoritativeLatch(latestDenial.IsPresent ? latestDenial : existingDenial, result)
                 : result;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             return Failure(LicenseState.Error, "refresh_error", "server", ex.Message);
         }
@@ -395,7 +395,7 @@ public sealed class LicensingClient : IDisposable
         {
             return Failure(LicenseState.Error, "device_signature_error", "server", ex.Message);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             return Failure(LicenseState.Error, "refresh_error", "server", ex.Message);
         }

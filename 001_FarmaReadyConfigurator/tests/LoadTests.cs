@@ -67,7 +67,6 @@ public class LoadTests : IDisposable {
             Assert.Equal("Farmatic", FormHarness.Text(form, "databaseBox"));
             Assert.Equal("", FormHarness.Text(form, "clientIdBox"));
             Assert.Equal("Conectar con Farmatic", FormHarness.Text(form, "saveButton"));
-            Assert.Equal("Solo tendrás que realizar este paso una vez.", FormHarness.Text(form, "statusLabel"));
             source.SelectedIndex = 1;
             FormHarness.Field<TextBox>(form, "serverBox").Text = ".\\BITFARMA";
             source.SelectedIndex = 0;

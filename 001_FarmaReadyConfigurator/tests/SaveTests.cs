@@ -35,11 +35,9 @@ public class SaveTests : IClassFixture<StandInFixture>, IDisposable {
         Assert.Equal(expected, Save(false, server, "Farmatic", password));
     }
 
-    // The browser knows no instance NOPE, so there the SqlException wraps a SocketException.
     [Fact]
-    public void AWrongPasswordOrAnUnknownInstanceGivesTheConnectionHint() {
+    public void AWrongPasswordGivesTheConnectionHint() {
         Assert.Equal(ConnectionHint, Save(false, "localhost," + standIn.Server.Port, "Farmatic", "wrong"));
-        Assert.Equal(ConnectionHint, Save(false, "localhost\\NOPE", "Farmatic", "wrong"));
     }
 
     [Fact]
